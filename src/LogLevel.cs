@@ -1,0 +1,9 @@
+namespace WelmeVik.PrintQueue.Agent
+{
+    public enum LogLevel
+    {
+        Info,
+        Warning,
+        Error
+    }
+}

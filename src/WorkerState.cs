@@ -1,0 +1,11 @@
+namespace WelmeVik.PrintQueue.Agent
+{
+    public enum WorkerState
+    {
+        Detenido,
+        Iniciando,
+        Conectado,
+        Reconectando,
+        SinConexion
+    }
+}
