@@ -70,6 +70,7 @@ namespace WelmeVik.PrintQueue.Agent
         private bool _exitRequested;
         private bool _paused;
         private DateTime _lastForcedReconnectUtc = DateTime.MinValue;
+        private readonly List<ListViewItem> _logItems = new List<ListViewItem>(); // todas, también las que oculta el filtro
         private const int MAX_LOG_ITEMS = 2000;
 
         public MainForm()
@@ -87,6 +88,8 @@ namespace WelmeVik.PrintQueue.Agent
             trayMenuPause.Click += TrayMenuPause_Click;
 
             btnLogLimpiar.Click += (s, e) => listLog.Items.Clear();
+            btnLogLimpiar.Click += (s, e) => _logItems.Clear();
+            cmbLogFiltro.SelectedIndexChanged += CmbLogFiltro_SelectedIndexChanged;
             btnImprAgregar.Click += BtnImprAgregar_Click;
             btnImprEditar.Click += BtnImprEditar_Click;
             btnImprEliminar.Click += BtnImprEliminar_Click;
@@ -312,10 +315,32 @@ namespace WelmeVik.PrintQueue.Agent
                 case LogLevel.Error: item.ForeColor = Color.Firebrick; break;
             }
 
+            _logItems.Add(item);
+            if (_logItems.Count > MAX_LOG_ITEMS)
+            {
+                listLog.Items.Remove(_logItems[0]);
+                _logItems.RemoveAt(0);
+            }
+            if (!LogFilterMatches(item)) return;
+
             listLog.Items.Add(item);
             while (listLog.Items.Count > MAX_LOG_ITEMS)
                 listLog.Items.RemoveAt(0);
             item.EnsureVisible();
+        }
+
+        private void CmbLogFiltro_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            listLog.BeginUpdate();
+            listLog.Items.Clear();
+            listLog.Items.AddRange(_logItems.Where(LogFilterMatches).ToArray());
+            listLog.EndUpdate();
+        }
+
+        private bool LogFilterMatches(ListViewItem item)
+        {
+            // "Todo" (índice 0) muestra todas; si no, solo las del nivel elegido.
+            return cmbLogFiltro.SelectedIndex <= 0 || item.SubItems[2].Text == cmbLogFiltro.Text;
         }
 
         // ---------------------------------------------------------------

@@ -148,5 +148,31 @@ namespace WelmeVik.PrintQueue.Agent.Tests
                 Assert.Contains(LogMessages(form), m => m.StartsWith("Ticket de prueba enviado a 'Caja'"));
             });
         }
+
+        [Fact]
+        public void LogFilterShowsOnlyTheChosenLevel()
+        {
+            // Sin URL: aviso (Warning). Contraseña que no se puede descifrar: error.
+            RunAgent(new[]
+            {
+                new PrinterConfig { Name = "Sin URL", Id = "a" },
+                new PrinterConfig { Name = "Otra PC", Id = "b", BaseUrl = _agent.BaseUrl, ProtectedPasswd = "AAAA" }
+            }, form =>
+            {
+                ListView log = Find<ListView>(form, "listLog");
+                ComboBox filter = Find<ComboBox>(form, "cmbLogFiltro");
+                Assert.Equal(2, log.Items.Count);
+
+                filter.SelectedItem = "Error";
+                Assert.Equal(new[] { "Otra PC" }, log.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
+
+                filter.SelectedItem = "Todo";
+                Assert.Equal(new[] { "Sin URL", "Otra PC" }, log.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
+
+                Click(form, "btnLogLimpiar");
+                filter.SelectedItem = "Warning";
+                Assert.Empty(log.Items);
+            });
+        }
     }
 }
