@@ -126,8 +126,9 @@ namespace WelmeVik.PrintQueue.Agent.Tests
                 }
             });
             thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
             thread.Start();
-            thread.Join();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "el agente quedó esperando (¿un diálogo abierto?)");
             failure?.Throw();
         }
 
