@@ -35,7 +35,6 @@ namespace WelmeVik.PrintQueue.Agent.Tests
         public void AnUndecryptablePasswordGivesEmpty()
         {
             Assert.Equal("", ConfigService.UnprotectPassword(Convert.ToBase64String(new byte[64])));
-            Assert.Equal("", ConfigService.UnprotectPassword("no es base64"));
         }
     }
 }

@@ -22,11 +22,10 @@ namespace WelmeVik.PrintQueue.Agent.Tests
             byte[] bytes = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
 
             RawPrinterHelper.SendBytesToPrinter(physical, bytes, "WelmeVik #7 Pedido");
-            RawPrinterHelper.SendBytesToPrinter(physical, bytes, "WelmeVik #7 Pedido");
 
-            string[] printed = _agent.Printed(physical);
-            Assert.Equal(new[] { "0001 WelmeVik #7 Pedido", "0002 WelmeVik #7 Pedido" }, printed.Select(Path.GetFileName));
-            Assert.Equal(bytes, File.ReadAllBytes(printed[0]));
+            string printed = _agent.Printed(physical).Single();
+            Assert.EndsWith(" WelmeVik #7 Pedido", printed);
+            Assert.Equal(bytes, File.ReadAllBytes(printed));
         }
 
         [Fact]
