@@ -437,7 +437,7 @@ namespace WelmeVik.PrintQueue.Agent
                 _config.Printers.Add(dlg.Result);
                 ConfigService.Save(_config);
                 RefreshPrintersListView();
-                StartWorker(dlg.Result);
+                if (!_paused) StartWorker(dlg.Result);
                 AppendLog(dlg.Result.Name, LogLevel.Info, "Impresora agregada.");
             }
         }
@@ -467,7 +467,7 @@ namespace WelmeVik.PrintQueue.Agent
                 sel.ProtectedPasswd = ConfigService.ProtectPassword(dlg.ResultPasswd);
                 ConfigService.Save(_config);
                 RefreshPrintersListView();
-                StartWorker(sel);
+                if (!_paused && sel.Enabled) StartWorker(sel);
                 AppendLog(sel.Name, LogLevel.Info, "Impresora actualizada.");
             }
         }

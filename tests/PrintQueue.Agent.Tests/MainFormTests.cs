@@ -116,6 +116,10 @@ namespace WelmeVik.PrintQueue.Agent.Tests
                 pause.PerformClick();
                 Assert.Equal("Pausado", PrinterStatus(form));
                 Assert.Equal("Reanudar", pause.Text);
+                // Editarla en pausa no la vuelve a conectar.
+                Find<ListView>(form, "listImpresoras").Items[0].Selected = true;
+                AnswerNextDialog(form, dialog => ((Button)dialog.AcceptButton).PerformClick());
+                Click(form, "btnImprEditar");
                 _agent.QueueJob("pausa", "En pausa", new byte[] { 7 });
                 Thread.Sleep(1000);
                 Assert.Empty(_agent.Printed(physical));
