@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -546,7 +545,7 @@ namespace WelmeVik.PrintQueue.Agent
 
         private static void WriteLine(MemoryStream ms, string text)
         {
-            // ASCII-safe: los paquetes térmicos viejos sufren con acentos en code pages CP850.
+            // ASCII-safe: las impresoras térmicas viejas sufren con acentos en code pages CP850.
             // Degradamos los caracteres problemáticos a su equivalente ASCII.
             string asciiSafe = text
                 .Replace('á', 'a').Replace('é', 'e').Replace('í', 'i').Replace('ó', 'o').Replace('ú', 'u')
